@@ -1,0 +1,8 @@
+namespace EvviRel.BranchAuthority.Abstractions;
+
+public interface IBranchAuthorityResolveContributor
+{
+    string Name { get; }
+
+    Task ResolveAsync(IBranchAuthorityResolveContext context);
+}

@@ -1,0 +1,6 @@
+namespace EvviRel.BranchAuthority.Abstractions;
+
+public interface IBranchAuthorityResolveResultAccessor
+{
+    BranchAuthorityResolveResult? Result { get; set; }
+}
