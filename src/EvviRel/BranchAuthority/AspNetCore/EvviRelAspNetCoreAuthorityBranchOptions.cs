@@ -101,25 +101,23 @@ public class EvviRelAspNetCoreAuthorityBranchOptions
 
 
     /// <summary>
-    /// Resets the request and response features and sends the body into a memory stream, so nothing
-    /// already written to the response leaks into the error output.
+    /// Clears what was set on the response so far, keeping only its cookies, so nothing else leaks
+    /// into the error output, and writes the error info as JSON in ABP's error shape.
     /// </summary>
     public static async Task WriteErrorResponseAsync(HttpContext context, Exception exception, HttpStatusCode statusCode)
     {
-        using var memoryStream = new MemoryStream();
+        var cookies = context.Response.Headers.SetCookie;
         {
-            context.Features.Set<IHttpRequestFeature>(new HttpRequestFeature());
-            context.Features.Set<IHttpResponseFeature>(new HttpResponseFeature());
-
             context.Response.Clear();
+            context.Response.Headers.SetCookie = cookies;
             context.Response.StatusCode = (int)statusCode;
 
-            context.Response.Body = memoryStream;
             context.Response.ContentLength = null;
 
             var errorInfo = GetErrorInfo(context, exception);
 
             var exceptionHandlingOptions = context.RequestServices.GetRequiredService<IOptions<AbpExceptionHandlingOptions>>().Value;
+            await context.Response.WriteAsJsonAsync(new { error = errorInfo });
         }
     }
 
