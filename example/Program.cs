@@ -7,6 +7,7 @@ using EvviRel.BranchAuthority.Example;
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Authentication.Cookies;
 using Volo.Abp;
+using Volo.Abp.AspNetCore.Mvc.ApplicationConfigurations;
 using Volo.Abp.Modularity;
 
 var builder = WebApplication.CreateBuilder(args);
@@ -44,6 +45,8 @@ app.MapPost("/api/login", async (HttpContext httpContext, string userName, InMem
 app.MapMethods("/api/branch", ["GET", "POST"], (ICurrentAuthorityBranch branch) =>
     new { branch.Id, branch.Name, Culture = CultureInfo.CurrentCulture.Name });
 
+app.MapGet("/api/abp/application-configuration", (AbpApplicationConfigurationAppService service) => service.GetAsync());
+
 app.Run();
 
 namespace EvviRel.BranchAuthority.Example
@@ -54,6 +57,7 @@ namespace EvviRel.BranchAuthority.Example
         public override void ConfigureServices(ServiceConfigurationContext context)
         {
             Configure<EvviRelBranchAuthorityOptions>(context.Services.GetConfiguration().GetSection("BranchAuthority"));
+            context.Services.AddHttpClientProxies(typeof(ExampleModule).Assembly, "Default");
         }
     }
 }

@@ -1,13 +1,39 @@
-// Stand-in for ABP's Volo.Abp.Http.Client package (not served here): only the members this project calls.
+// Stand-in for ABP's Volo.Abp.Http.Client package (not served here): AddHttpClientProxies registers
+// the remote service's named HttpClient and runs every pre-configured proxy client action on it.
+using System.Reflection;
+using Volo.Abp.Http.Client;
 using Volo.Abp.Modularity;
 
-namespace Volo.Abp.Http.Client;
-
-public class AbpHttpClientModule : AbpModule
+namespace Volo.Abp.Http.Client
 {
+    public class AbpHttpClientModule : AbpModule
+    {
+    }
+
+    public class AbpHttpClientBuilderOptions
+    {
+        public List<Action<string, IServiceProvider, HttpClient>> ProxyClientActions { get; } = new();
+    }
 }
 
-public class AbpHttpClientBuilderOptions
+namespace Microsoft.Extensions.DependencyInjection
 {
-    public List<Action<string, IServiceProvider, HttpClient>> ProxyClientActions { get; } = new();
+    public static class ServiceCollectionHttpClientProxyExtensions
+    {
+        public static IServiceCollection AddHttpClientProxies(
+            this IServiceCollection services,
+            Assembly assembly,
+            string remoteServiceName)
+        {
+            var options = services.ExecutePreConfiguredActions<AbpHttpClientBuilderOptions>();
+            services.AddHttpClient(remoteServiceName, (serviceProvider, client) =>
+            {
+                foreach (var clientAction in options.ProxyClientActions)
+                {
+                    clientAction(remoteServiceName, serviceProvider, client);
+                }
+            });
+            return services;
+        }
+    }
 }
