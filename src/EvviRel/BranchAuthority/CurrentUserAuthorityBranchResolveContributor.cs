@@ -17,12 +17,7 @@ public class CurrentUserAuthorityBranchResolveContributor : IBranchAuthorityReso
 
     public Task ResolveAsync(IBranchAuthorityResolveContext context)
     {
-        var currentUser = context.ServiceProvider.GetRequiredService<ICurrentUser>();
-        if (currentUser.IsAuthenticated)
-        {
-            context.AuthorityBranchIdOrName = currentUser.FindClaim(BranchIdClaimType)?.Value;
-        }
-
+        context.AuthorityBranchIdOrName = context.ServiceProvider.GetRequiredService<ICurrentUser>().FindClaim(BranchIdClaimType)?.Value;
         return Task.CompletedTask;
     }
 }
