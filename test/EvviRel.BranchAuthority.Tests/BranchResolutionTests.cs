@@ -1,5 +1,8 @@
+using System.Security.Claims;
 using System.Security.Principal;
+using Microsoft.AspNetCore.Authentication.Cookies;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.AspNetCore.TestHost;
 using Microsoft.Extensions.DependencyInjection;
 using Volo.Abp.Caching;
 using Volo.Abp.Security.Claims;
@@ -68,5 +71,16 @@ public class BranchResolutionTests : IClassFixture<WebApplicationFactory<Program
 
         var (anonymous, _) = await SignInAsync(_factory, null);
         Assert.Null(await GetBranchIdAsync(anonymous, "/api/branch?__branch=north"));
+
+        // A signed-in identity without a user id claim, such as a service token, gets no branch.
+        var withoutUserId = _factory.WithWebHostBuilder(builder => builder.ConfigureTestServices(services =>
+            services.PostConfigure<CookieAuthenticationOptions>(CookieAuthenticationDefaults.AuthenticationScheme, options =>
+                options.Events.OnValidatePrincipal = context =>
+                {
+                    context.ReplacePrincipal(new ClaimsPrincipal(new ClaimsIdentity([new Claim(ClaimTypes.Name, "service")], "service")));
+                    return Task.CompletedTask;
+                })));
+        var (service, _) = await SignInAsync(withoutUserId, "alice");
+        Assert.Null(await GetBranchIdAsync(service));
     }
 }

@@ -32,10 +32,16 @@ public class CacheAuthorityBranchResolveContributor : HttpAuthorityBranchResolve
         }
 
         // The key combines the user id and the optional tenant id, so the same user gets a
-        // separate cached branch in each tenant. Once authenticated, the identity is assumed to
-        // carry a user id claim.
+        // separate cached branch in each tenant. An identity without a user id claim, such as a
+        // service token, has no cached branch.
+        var userId = identity.FindUserId();
+        if (userId == null)
+        {
+            return null;
+        }
+
         var cacheItem = await cache.GetAsync(
-            EvviRelUserCurrentAuthorityBranchCacheItem.CalculateCacheKey(identity.FindUserId()!.Value, identity?.FindTenantId())
+            EvviRelUserCurrentAuthorityBranchCacheItem.CalculateCacheKey(userId.Value, identity?.FindTenantId())
         );
 
         return cacheItem?.AuthorityBranchId?.ToString();
