@@ -8,22 +8,20 @@ namespace EvviRel.BranchAuthority.Example;
 /// </summary>
 public class InMemoryBranchAuthorityStore : IBranchAuthorityStore, ISingletonDependency
 {
-    private readonly IConfiguration _configuration;
+    private readonly ExampleData _data;
 
     public InMemoryBranchAuthorityStore(IConfiguration configuration)
     {
-        _configuration = configuration;
+        _data = configuration.GetSection("Example").Get<ExampleData>() ?? new();
     }
 
-    private ExampleData Data => _configuration.GetSection("Example").Get<ExampleData>() ?? new();
-
-    public ExampleUser? FindUser(string userName) => Data.Users.FirstOrDefault(u => u.UserName == userName);
+    public ExampleUser? FindUser(string userName) => _data.Users.FirstOrDefault(u => u.UserName == userName);
 
     public Task<BranchAuthorityConfiguration?> FindAsync(Guid id) =>
-        Task.FromResult(Data.Branches.FirstOrDefault(b => b.Id == id));
+        Task.FromResult(_data.Branches.FirstOrDefault(b => b.Id == id));
 
     public Task<BranchAuthorityConfiguration?> FindAsync(string name) =>
-        Task.FromResult(Data.Branches.FirstOrDefault(b => b.Name == name));
+        Task.FromResult(_data.Branches.FirstOrDefault(b => b.Name == name));
 
     public virtual Task<bool> IsUserInBranchAsync(Guid userId, Guid branchId) =>
         Task.FromResult(FindMembership(userId, branchId) != null);
@@ -32,7 +30,7 @@ public class InMemoryBranchAuthorityStore : IBranchAuthorityStore, ISingletonDep
         Task.FromResult(FindMembership(userId, branchId)?.Roles);
 
     private ExampleMembership? FindMembership(Guid userId, Guid branchId) =>
-        Data.Users.FirstOrDefault(u => u.Id == userId)?.Branches.FirstOrDefault(m => m.BranchId == branchId);
+        _data.Users.FirstOrDefault(u => u.Id == userId)?.Branches.FirstOrDefault(m => m.BranchId == branchId);
 }
 
 public class ExampleData
