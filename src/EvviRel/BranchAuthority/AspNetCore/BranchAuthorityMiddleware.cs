@@ -197,20 +197,20 @@ namespace EvviRel.BranchAuthority.AspNetCore
 
                         await distributedCache.RemoveAsync(AbpDynamicClaimCacheItem.CalculateCacheKey(_currentUser.Id.Value, _currentTenant?.Id));
 
-                        var userAuthoritydistributedCache = context.RequestServices.GetRequiredService<IDistributedCache<EvviRelUserCurrentAuthorityBranchCacheItem>>();
+                        var userAuthorityDistributedCache = context.RequestServices.GetRequiredService<IDistributedCache<EvviRelUserCurrentAuthorityBranchCacheItem>>();
 
-                        await userAuthoritydistributedCache.RemoveAsync(EvviRelUserCurrentAuthorityBranchCacheItem.CalculateCacheKey(_currentUser.Id.Value, _currentTenant?.Id));
+                        await userAuthorityDistributedCache.RemoveAsync(EvviRelUserCurrentAuthorityBranchCacheItem.CalculateCacheKey(_currentUser.Id.Value, _currentTenant?.Id));
                     }
 
                     // Culture is taken from the default-language setting only when no
                     // request-culture provider matched, so an explicit user choice is never
                     // overridden.
-                    var cultureRequestCulture = await TryGetRequestCultureAsync(context);
-                    if (cultureRequestCulture != null)
+                    var requestCulture = await TryGetRequestCultureAsync(context);
+                    if (requestCulture != null)
                     {
-                        CultureInfo.CurrentCulture = cultureRequestCulture.Culture;
-                        CultureInfo.CurrentUICulture = cultureRequestCulture.UICulture;
-                        AbpRequestCultureCookieHelper.SetCultureCookie(context, cultureRequestCulture);
+                        CultureInfo.CurrentCulture = requestCulture.Culture;
+                        CultureInfo.CurrentUICulture = requestCulture.UICulture;
+                        AbpRequestCultureCookieHelper.SetCultureCookie(context, requestCulture);
                         // This flag signals that the culture cookie has already been set for this
                         // response.
                         context.Items["__AbpSetCultureCookie"] = true;
@@ -278,27 +278,27 @@ namespace EvviRel.BranchAuthority.AspNetCore
                 return null;
             }
 
-            string language, culture;
+            string culture, uiCulture;
 
-            // The setting may hold "language;culture"; for example "en;en-GB" gives UI language en
-            // and formatting culture en-GB, while "de" sets both to de. Only the first two parts
+            // The setting may hold "culture;uiCulture"; for example "de;en-GB" gives formatting
+            // culture de and UI culture en-GB, while "de" sets both to de. Only the first two parts
             // are used.
             if (cultureName.Contains(';'))
             {
-                var splitted = cultureName.Split(';');
-                language = splitted[0];
-                culture = splitted[1];
+                var parts = cultureName.Split(';');
+                culture = parts[0];
+                uiCulture = parts[1];
             }
             else
             {
-                language = cultureName;
                 culture = cultureName;
+                uiCulture = cultureName;
             }
 
             // If either code is invalid, null is returned and the current culture stays as it is.
-            if (CultureHelper.IsValidCultureCode(language) && CultureHelper.IsValidCultureCode(culture))
+            if (CultureHelper.IsValidCultureCode(culture) && CultureHelper.IsValidCultureCode(uiCulture))
             {
-                return new RequestCulture(language, culture);
+                return new RequestCulture(culture, uiCulture);
             }
 
             return null;
