@@ -160,7 +160,7 @@ namespace EvviRel.BranchAuthority.AspNetCore
                     // no cookie present, nothing is written here.
                     if (_authorityBranchResolveResultAccessor.Result != null
                         && !_authorityBranchResolveResultAccessor.Result.MembershipLookupFailed
-                        && _authorityBranchResolveResultAccessor.Result.AppliedResolvers.Contains("QueryString")
+                        && _authorityBranchResolveResultAccessor.Result.AppliedResolvers.Contains(QueryStringAuthorityBranchResolveContributor.ContributorName)
                         && context.Request.Cookies[_options.BranchAuthorityKey] != null
                         && !context.Request.Cookies[_options.BranchAuthorityKey].Contains($"{_currentAuthorityBranch.Id}")
                         )
@@ -191,7 +191,7 @@ namespace EvviRel.BranchAuthority.AspNetCore
                     // entry are removed rather than refreshed.
                     if (_authorityBranchResolveResultAccessor.Result is not null
                         && _authorityBranchResolveResultAccessor.Result.ForeignBranchAuthorityId is not null
-                        && _authorityBranchResolveResultAccessor.Result.AppliedResolvers.LastOrDefault() == "Cache")
+                        && _authorityBranchResolveResultAccessor.Result.AppliedResolvers.LastOrDefault() == CacheAuthorityBranchResolveContributor.ContributorName)
                     {
                         var distributedCache = context.RequestServices.GetRequiredService<IDistributedCache<AbpDynamicClaimCacheItem>>();
 

@@ -45,7 +45,7 @@ public class EvviRelAspNetCoreAuthorityBranchOptions
                 // sign-in ended, since the branch then depends on the login itself rather than on
                 // something the client sent.
                 if (authorityBranchResolveResult.AppliedResolvers.Count == 1 &&
-                    authorityBranchResolveResult.AppliedResolvers.Contains("CurrentUser"))
+                    authorityBranchResolveResult.AppliedResolvers.Contains(CurrentUserAuthorityBranchResolveContributor.ContributorName))
                 {
                     var authenticationType = context.User.Identity?.AuthenticationType;
                     if (authenticationType != null)
@@ -65,7 +65,7 @@ public class EvviRelAspNetCoreAuthorityBranchOptions
                 // A branch cookie that failed to resolve is deleted together with the user's
                 // cached branch, so the next request does not resolve to the same bad branch
                 // again.
-                if (authorityBranchResolveResult.AppliedResolvers.Contains("Cookie") ||
+                if (authorityBranchResolveResult.AppliedResolvers.Contains(CookieAuthorityBranchResolveContributor.ContributorName) ||
                     context.Request.Cookies.ContainsKey(branchAuthorityOptions.BranchAuthorityKey))
                 {
                     EvviRelAuthorityBranchCookieHelper.SetAuthorityBranch(context, null, null, branchAuthorityOptions.BranchAuthorityKey);
