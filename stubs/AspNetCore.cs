@@ -29,10 +29,6 @@ namespace Volo.Abp.AspNetCore.Middleware
 
 namespace Volo.Abp.AspNetCore.ExceptionHandling
 {
-    public class AbpExceptionHandlingOptions
-    {
-    }
-
     public interface IExceptionToErrorInfoConverter
     {
         RemoteServiceErrorInfo Convert(Exception exception);

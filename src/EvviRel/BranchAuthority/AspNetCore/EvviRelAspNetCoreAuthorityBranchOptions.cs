@@ -107,18 +107,15 @@ public class EvviRelAspNetCoreAuthorityBranchOptions
     public static async Task WriteErrorResponseAsync(HttpContext context, Exception exception, HttpStatusCode statusCode)
     {
         var cookies = context.Response.Headers.SetCookie;
-        {
-            context.Response.Clear();
-            context.Response.Headers.SetCookie = cookies;
-            context.Response.StatusCode = (int)statusCode;
+        context.Response.Clear();
+        context.Response.Headers.SetCookie = cookies;
+        context.Response.StatusCode = (int)statusCode;
 
-            context.Response.ContentLength = null;
+        context.Response.ContentLength = null;
 
-            var errorInfo = GetErrorInfo(context, exception);
+        var errorInfo = GetErrorInfo(context, exception);
 
-            var exceptionHandlingOptions = context.RequestServices.GetRequiredService<IOptions<AbpExceptionHandlingOptions>>().Value;
-            await context.Response.WriteAsJsonAsync(new { error = errorInfo });
-        }
+        await context.Response.WriteAsJsonAsync(new { error = errorInfo });
     }
 
     /// <summary>
