@@ -52,9 +52,9 @@ public class EvviRelAspNetCoreAuthorityBranchOptions
                     {
                         var handler = await context.RequestServices.GetRequiredService<IAuthenticationHandlerProvider>()
                             .GetHandlerAsync(context, authenticationType);
-                        if (handler is CookieAuthenticationHandler handlerCookie)
+                        if (handler is CookieAuthenticationHandler cookieHandler)
                         {
-                            await handlerCookie.SignOutAsync(null);
+                            await cookieHandler.SignOutAsync(null);
                             isCookieAuthentication = true;
                         }
                     }
@@ -83,7 +83,7 @@ public class EvviRelAspNetCoreAuthorityBranchOptions
             // Only a normal browser GET after a cookie sign-out is redirected back to the same
             // URL, with the encoded error message in a header. Other requests, such as AJAX or
             // POST, get an error response instead.
-            if (isCookieAuthentication && context.Request.Method.Equals("Get", StringComparison.OrdinalIgnoreCase) && context.Request.IsAjax() == false)
+            if (isCookieAuthentication && HttpMethods.IsGet(context.Request.Method) && context.Request.IsAjax() == false)
             {
                 context.Response.Headers["Abp-AuthorityBranch-Resolve-Error"] =
                     HtmlEncoder.Default.Encode(GetErrorInfo(context, exception).Message ?? string.Empty);
