@@ -30,14 +30,14 @@ public class EvviRelAspNetCoreBranchAuthorityModule : AbpModule
             // BranchAuthorityKey. Downstream services read it through their header resolver.
             options.ProxyClientActions.Add((remoteServiceName, clientBuilder, client) =>
             {
-                var _logger = clientBuilder.GetRequiredService<ILogger<AbpHttpClientBuilderOptions>>();
+                var logger = clientBuilder.GetRequiredService<ILogger<AbpHttpClientBuilderOptions>>();
                 var currentBranch = clientBuilder.GetRequiredService<ICurrentAuthorityBranch>();
-                _logger.LogWarning($"***********got called {currentBranch.Id}*******************");
+                logger.LogWarning($"***********got called {currentBranch.Id}*******************");
 
 
                 client.DefaultRequestHeaders.Add(
                     clientBuilder.GetRequiredService<IOptions<EvviRelAspNetCoreAuthorityBranchOptions>>().Value.BranchAuthorityKey,
-                    clientBuilder.GetRequiredService<ICurrentAuthorityBranch>().Id.ToString()
+                    currentBranch.Id.ToString()
                 );
             });
         });
@@ -51,7 +51,7 @@ public class EvviRelAspNetCoreBranchAuthorityModule : AbpModule
             {
                 client.DefaultRequestHeaders.Add(
                     clientBuilder.GetRequiredService<IOptions<EvviRelAspNetCoreAuthorityBranchOptions>>().Value.BranchAuthorityKey,
-                    clientBuilder.GetRequiredService<ICurrentAuthorityBranch>().Id.ToString()
+                    currentBranch.Id.ToString()
                 );
             }
         });
