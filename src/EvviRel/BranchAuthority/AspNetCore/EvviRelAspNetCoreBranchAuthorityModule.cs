@@ -58,8 +58,6 @@ public class EvviRelAspNetCoreBranchAuthorityModule : AbpModule
 
         Configure<AbpApplicationConfigurationOptions>(options =>
         {
-            // AddIfNotContains keeps the contributor from being registered twice if
-            // PreConfigureServices runs again.
             options.Contributors.AddIfNotContains(new BranchAuthorityApplicationConfigurationContributor());
         });
     }
