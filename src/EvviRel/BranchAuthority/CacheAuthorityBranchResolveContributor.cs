@@ -41,7 +41,7 @@ public class CacheAuthorityBranchResolveContributor : HttpAuthorityBranchResolve
         }
 
         var cacheItem = await cache.GetAsync(
-            EvviRelUserCurrentAuthorityBranchCacheItem.CalculateCacheKey(userId.Value, identity?.FindTenantId())
+            EvviRelUserCurrentAuthorityBranchCacheItem.CalculateCacheKey(userId.Value, identity.FindTenantId())
         );
 
         return cacheItem?.AuthorityBranchId?.ToString();
