@@ -140,7 +140,7 @@ namespace EvviRel.BranchAuthority.AspNetCore
             // the resolved branch differs from the ambient one and a user is signed in; otherwise
             // the request passes through unchanged.
             if (authorityBranchConfiguration?.Id != _currentAuthorityBranch.Id
-                && _currentUser?.Id is not null)
+                && _currentUser.Id is not null)
             {
                 // The ambient branch is changed only for the duration of this block, and the rest
                 // of the pipeline runs inside it so downstream code sees the resolved branch.
@@ -175,15 +175,15 @@ namespace EvviRel.BranchAuthority.AspNetCore
 
                         // Dropping the dynamic-claim cache entry forces claims to be rebuilt for
                         // the newly selected branch on a later request.
-                        await distributedCache.RemoveAsync(AbpDynamicClaimCacheItem.CalculateCacheKey(_currentUser.Id.Value, _currentTenant?.Id));
+                        await distributedCache.RemoveAsync(AbpDynamicClaimCacheItem.CalculateCacheKey(_currentUser.Id.Value, _currentTenant.Id));
 
                         var userAuthorityDistributedCache = context.RequestServices.GetRequiredService<IDistributedCache<EvviRelUserCurrentAuthorityBranchCacheItem>>();
 
                         // The per-user branch cache is set to the new branch so later requests
                         // without a query string resolve to it.
                         await userAuthorityDistributedCache.SetAsync(
-                            EvviRelUserCurrentAuthorityBranchCacheItem.CalculateCacheKey(_currentUser.Id.Value, _currentTenant?.Id),
-                            new EvviRelUserCurrentAuthorityBranchCacheItem(_currentUser.Id.Value, _currentTenant?.Id, _currentAuthorityBranch.Id));
+                            EvviRelUserCurrentAuthorityBranchCacheItem.CalculateCacheKey(_currentUser.Id.Value, _currentTenant.Id),
+                            new EvviRelUserCurrentAuthorityBranchCacheItem(_currentUser.Id.Value, _currentTenant.Id, _currentAuthorityBranch.Id));
                     }
 
                     // When the last resolver applied was the cache and the branch is foreign, the
@@ -195,11 +195,11 @@ namespace EvviRel.BranchAuthority.AspNetCore
                     {
                         var distributedCache = context.RequestServices.GetRequiredService<IDistributedCache<AbpDynamicClaimCacheItem>>();
 
-                        await distributedCache.RemoveAsync(AbpDynamicClaimCacheItem.CalculateCacheKey(_currentUser.Id.Value, _currentTenant?.Id));
+                        await distributedCache.RemoveAsync(AbpDynamicClaimCacheItem.CalculateCacheKey(_currentUser.Id.Value, _currentTenant.Id));
 
                         var userAuthorityDistributedCache = context.RequestServices.GetRequiredService<IDistributedCache<EvviRelUserCurrentAuthorityBranchCacheItem>>();
 
-                        await userAuthorityDistributedCache.RemoveAsync(EvviRelUserCurrentAuthorityBranchCacheItem.CalculateCacheKey(_currentUser.Id.Value, _currentTenant?.Id));
+                        await userAuthorityDistributedCache.RemoveAsync(EvviRelUserCurrentAuthorityBranchCacheItem.CalculateCacheKey(_currentUser.Id.Value, _currentTenant.Id));
                     }
 
                     // Culture is taken from the default-language setting only when no
